@@ -365,7 +365,7 @@ namespace StutterFixes
             // while 60 stays 60.
             LogDedup.Window = Mathf.Max(5f, cfgDedupWindow.Value);
             // wrap every listener
-            var ls = Logger.Listeners;
+            var ls = BepInEx.Logging.Logger.Listeners;
             int n = 0;
             // Iterates over a copy because the loop removes from and adds to the live listener
             // collection, which would break a direct foreach.
