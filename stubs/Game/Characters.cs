@@ -4,7 +4,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public partial class Character : MonoBehaviour
 {
     static readonly List<Character> s_characters = new List<Character>();
     public Faction m_faction = Faction.ForestMonsters;
@@ -31,7 +31,7 @@ public class Character : MonoBehaviour
     public bool IsSwimming() => m_swimTimer < 0.5f;
 }
 
-public class Humanoid : Character
+public partial class Humanoid : Character
 {
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     public ItemDrop.ItemData m_rightItem;
@@ -56,7 +56,7 @@ public class Humanoid : Character
     protected virtual void FixedUpdate() => UpdateEquipment(Time.fixedDeltaTime);
 }
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     static readonly List<Player> s_players = new List<Player>();
@@ -105,7 +105,7 @@ public class Player : Humanoid
     }
 }
 
-public class BaseAI : MonoBehaviour
+public partial class BaseAI : MonoBehaviour
 {
     public bool m_alerted;
     public bool IsAlerted() => m_alerted;
@@ -113,9 +113,9 @@ public class BaseAI : MonoBehaviour
     public static bool IsEnemy(Character a, Character b) => a.GetFaction() != b.GetFaction();
 }
 
-public class MonsterAI : BaseAI { }
+public partial class MonsterAI : BaseAI { }
 
-public class EggHatch : MonoBehaviour
+public partial class EggHatch : MonoBehaviour
 {
     public GameObject m_spawnPrefab;
     ZNetView m_nview;

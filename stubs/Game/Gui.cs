@@ -5,20 +5,20 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class UITooltip : MonoBehaviour
+public partial class UITooltip : MonoBehaviour
 {
     public string m_topic = "";
     public string m_text = "";
     public void Set(string topic, string text) { m_topic = topic; m_text = text; }
 }
 
-public class InventoryElement : MonoBehaviour
+public partial class InventoryElement : MonoBehaviour
 {
     public Image m_icon;
     public UITooltip m_tooltip;
 }
 
-public class InventoryGrid : MonoBehaviour
+public partial class InventoryGrid : MonoBehaviour
 {
     /// <summary>The stock tooltip of an item: its name, quality and data.</summary>
     void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip)
@@ -29,7 +29,7 @@ public class InventoryGrid : MonoBehaviour
     }
 }
 
-public class InventoryGui : MonoBehaviour
+public partial class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
     public RectTransform m_player;
@@ -55,7 +55,7 @@ public class InventoryGui : MonoBehaviour
     }
 }
 
-public class Hud : MonoBehaviour
+public partial class Hud : MonoBehaviour
 {
     public static Hud instance;
     public bool m_pieceSelectionVisible;
@@ -64,7 +64,7 @@ public class Hud : MonoBehaviour
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionVisible;
 }
 
-public class Console : MonoBehaviour
+public partial class Console : MonoBehaviour
 {
     public static Console instance;
     public bool m_visible;
@@ -72,7 +72,7 @@ public class Console : MonoBehaviour
     public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
-public class TextInput : MonoBehaviour
+public partial class TextInput : MonoBehaviour
 {
     public static TextInput instance;
     public bool m_visible;
@@ -80,7 +80,7 @@ public class TextInput : MonoBehaviour
     public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
-public class Menu : MonoBehaviour
+public partial class Menu : MonoBehaviour
 {
     public static Menu instance;
     public bool m_visible;
@@ -88,7 +88,7 @@ public class Menu : MonoBehaviour
     public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
-public class Chat : MonoBehaviour
+public partial class Chat : MonoBehaviour
 {
     public static Chat instance;
     public bool m_focus;
@@ -96,7 +96,7 @@ public class Chat : MonoBehaviour
     public bool HasFocus() => m_focus;
 }
 
-public class MessageHud : MonoBehaviour
+public partial class MessageHud : MonoBehaviour
 {
     public static MessageHud instance;
     public enum MessageType { TopLeft = 1, Center = 2 }
@@ -111,7 +111,7 @@ public struct PlatformUserID
     public string m_userID;
 }
 
-public class Minimap : MonoBehaviour
+public partial class Minimap : MonoBehaviour
 {
     public static Minimap instance;
     public MapMode m_mode = MapMode.Small;
@@ -121,7 +121,7 @@ public class Minimap : MonoBehaviour
     public enum MapMode { None, Small, Large }
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
 
-    public class PinData
+    public partial class PinData
     {
         public string m_name;
         public PinType m_type;
@@ -167,7 +167,7 @@ public class Minimap : MonoBehaviour
     }
 }
 
-public class FejdStartup : MonoBehaviour
+public partial class FejdStartup : MonoBehaviour
 {
     public static FejdStartup instance;
     public GameObject m_menuList;
@@ -184,7 +184,7 @@ public class FejdStartup : MonoBehaviour
     }
 }
 
-public class GameCamera : MonoBehaviour
+public partial class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
     void Awake() => instance = this;

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour
+public partial class ItemDrop : MonoBehaviour
 {
     static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     ZNetView m_nview;
@@ -70,7 +70,7 @@ public class ItemDrop : MonoBehaviour
     }
 
     [Serializable]
-    public class ItemData
+    public partial class ItemData
     {
         public int m_stack = 1;
         public int m_quality = 1;
@@ -92,7 +92,7 @@ public class ItemDrop : MonoBehaviour
         }
 
         [Serializable]
-        public class SharedData
+        public partial class SharedData
         {
             public string m_name = "";
             public int m_maxStackSize = 1;
@@ -101,7 +101,7 @@ public class ItemDrop : MonoBehaviour
     }
 }
 
-public class Inventory
+public partial class Inventory
 {
     string m_name;
     int m_width;
@@ -198,7 +198,7 @@ public class Inventory
     }
 }
 
-public class Container : MonoBehaviour
+public partial class Container : MonoBehaviour
 {
     public string m_name = "Chest";
     public int m_width = 3;
@@ -223,7 +223,7 @@ public class Container : MonoBehaviour
     public bool CheckAccess(long playerID) => m_privacy != PrivacySetting.Private || GetCreator() == playerID;
 }
 
-public class TombStone : MonoBehaviour
+public partial class TombStone : MonoBehaviour
 {
     ZNetView m_nview;
     Container m_container;
@@ -242,20 +242,20 @@ public class TombStone : MonoBehaviour
     public string GetOwnerName() => m_nview.GetZDO().GetString(ZDOVars.s_ownerName, "");
 }
 
-public class Piece : MonoBehaviour
+public partial class Piece : MonoBehaviour
 {
     public string m_name = "";
 }
 
-public class Fish : MonoBehaviour { }
+public partial class Fish : MonoBehaviour { }
 
-public class WearNTear : MonoBehaviour
+public partial class WearNTear : MonoBehaviour
 {
     ZNetView m_nview;
     void Awake() => m_nview = GetComponent<ZNetView>();
 }
 
-public class ShieldGenerator : MonoBehaviour
+public partial class ShieldGenerator : MonoBehaviour
 {
     ZNetView m_nview;
     public int m_defaultFuel = 10;
@@ -274,7 +274,7 @@ public class ShieldGenerator : MonoBehaviour
     }
 }
 
-public class PrivateArea : MonoBehaviour
+public partial class PrivateArea : MonoBehaviour
 {
     static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
     public float m_radius = 32f;
@@ -298,7 +298,7 @@ public class PrivateArea : MonoBehaviour
         m_allAreas.Any(a => a != null && a.Covers(point, 0f) && a.m_faction == faction);
 }
 
-public class Recipe : ScriptableObject
+public partial class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
     public int m_amount = 1;

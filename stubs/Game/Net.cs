@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 
-public static class StringExtensionMethods
+public static partial class StringExtensionMethods
 {
     /// <summary>A hash that is the same on every run and machine (string.GetHashCode is not).</summary>
     public static int GetStableHashCode(this string s)
@@ -56,7 +56,7 @@ public struct ZDOID : IEquatable<ZDOID>
     public override string ToString() => UserID + ":" + ID;
 }
 
-public static class ZDOVars
+public static partial class ZDOVars
 {
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
@@ -68,14 +68,14 @@ public static class ZDOVars
 }
 
 /// <summary>A serialised ZDO: its prefab, position and values, as sent between peers.</summary>
-public class ZPackage
+public partial class ZPackage
 {
     public int Prefab;
     public Vector3 Position;
     public Dictionary<int, object> Values = new Dictionary<int, object>();
 }
 
-public class ZDO
+public partial class ZDO
 {
     internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
     int prefab;
@@ -144,7 +144,7 @@ public class ZDO
     }
 }
 
-public class ZDOMan
+public partial class ZDOMan
 {
     public static ZDOMan instance;
     static long sessionID = 1;
@@ -234,7 +234,7 @@ public class ZDOMan
     }
 }
 
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     ZDO m_zdo;
     public bool m_persistent = true;
@@ -262,7 +262,7 @@ public class ZNetView : MonoBehaviour
     public void ResetZDO() => m_zdo = null;
 }
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
@@ -312,7 +312,7 @@ public class ZNetScene : MonoBehaviour
     }
 }
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     static readonly DateTime epoch = new DateTime(2026, 1, 1);
@@ -337,7 +337,7 @@ public class ZNet : MonoBehaviour
     }
 }
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
     public const float c_ZoneSize = 64f;
@@ -363,7 +363,7 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant().Trim());
 }
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     public static int m_worldLevel;

@@ -8,12 +8,12 @@ using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
-public class LocalizationSettings : ScriptableObject
+public partial class LocalizationSettings : ScriptableObject
 {
     public List<TextAsset> Localizations = new List<TextAsset>();
 }
 
-public class Localization
+public partial class Localization
 {
     static Localization m_instance;
     public static LocalizationSettings m_localizationSettings;
@@ -87,7 +87,7 @@ public class Localization
     }
 }
 
-public class RenderGroupSubscriber : MonoBehaviour
+public partial class RenderGroupSubscriber : MonoBehaviour
 {
     static readonly List<RenderGroupSubscriber> s_subscribers = new List<RenderGroupSubscriber>();
     MeshRenderer m_renderer;
@@ -108,7 +108,7 @@ public class RenderGroupSubscriber : MonoBehaviour
     void OnGroupChanged(bool visible) => m_renderer.enabled = visible;
 }
 
-public class Smoke : MonoBehaviour
+public partial class Smoke : MonoBehaviour
 {
     static readonly List<Smoke> s_smoke = new List<Smoke>();
     public float m_ttl = 10f;
@@ -142,7 +142,7 @@ public class Smoke : MonoBehaviour
     }
 }
 
-public class SmokeSpawner : MonoBehaviour
+public partial class SmokeSpawner : MonoBehaviour
 {
     public GameObject m_smokePrefab;
     public float m_interval = 0.5f;

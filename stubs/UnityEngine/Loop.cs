@@ -7,7 +7,7 @@ using System.Linq;
 namespace UnityEngine
 {
     /// <summary>The player loop. A host or a test calls Step to run one frame of simulated time.</summary>
-    public static class Engine
+    public static partial class Engine
     {
         public static void Step(float dt = 1f / 60f)
         {
@@ -33,7 +33,7 @@ namespace UnityEngine
         static bool Run(Behaviour b) => !b.destroyed && b.enabled && b.gameObject != null && b.gameObject.activeInHierarchy;
     }
 
-    public static class Time
+    public static partial class Time
     {
         public static float time, deltaTime, unscaledTime, unscaledDeltaTime, realtimeSinceStartup, fixedDeltaTime = 0.02f;
         public static float timeScale = 1f;
@@ -52,7 +52,7 @@ namespace UnityEngine
 
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
 
-    public static class Application
+    public static partial class Application
     {
         public static string dataPath = "";
         public static RuntimePlatform platform = RuntimePlatform.LinuxPlayer;
@@ -67,12 +67,12 @@ namespace UnityEngine
         }
     }
 
-    public static class Screen
+    public static partial class Screen
     {
         public static int width = 1920, height = 1080;
     }
 
-    public static class Input
+    public static partial class Input
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         /// <summary>The player presses a key; it counts as down until the end of the next frame.</summary>
@@ -110,7 +110,7 @@ namespace UnityEngine
         void Log(LogType logType, object message);
     }
 
-    public class Logger : ILogger
+    public partial class Logger : ILogger
     {
         public Logger(ILogHandler handler) { logHandler = handler; }
         public ILogHandler logHandler { get; set; }
@@ -127,7 +127,7 @@ namespace UnityEngine
         public void LogException(Exception exception, Object context) => System.Console.WriteLine(exception);
     }
 
-    public static class Debug
+    public static partial class Debug
     {
         public static ILogger unityLogger { get; } = new Logger(new ConsoleLogHandler());
         public static void Log(object message) => unityLogger.Log(LogType.Log, message);
@@ -137,7 +137,7 @@ namespace UnityEngine
         public static void LogException(Exception e, Object context) => unityLogger.LogException(e, context);
     }
 
-    public static class Random
+    public static partial class Random
     {
         static readonly System.Random rng = new System.Random(1);
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
@@ -145,14 +145,14 @@ namespace UnityEngine
         public static float value => (float)rng.NextDouble();
     }
 
-    public class TextAsset : Object
+    public partial class TextAsset : Object
     {
         public TextAsset() { }
         public TextAsset(string text) { this.text = text; }
         public string text { get; set; } = "";
     }
 
-    public class Sprite : Object { }
-    public class Material : Object { }
-    public class Mesh : Object { }
+    public partial class Sprite : Object { }
+    public partial class Material : Object { }
+    public partial class Mesh : Object { }
 }

@@ -103,7 +103,7 @@ namespace UnityEngine
         public Vector3 extents => size * 0.5f;
     }
 
-    public static class Mathf
+    public static partial class Mathf
     {
         public const float Infinity = float.PositiveInfinity;
         public static float Min(float a, float b) => a < b ? a : b;

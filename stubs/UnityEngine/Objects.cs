@@ -12,7 +12,7 @@ namespace UnityEngine
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
 
-    public class Object
+    public partial class Object
     {
         static int nextId;
         internal int id = ++nextId;
@@ -118,7 +118,7 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
     }
 
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         // Every live object of the scene; prefabs (assets) are not in it.
         internal static readonly List<GameObject> scene = new List<GameObject>();
@@ -269,7 +269,7 @@ namespace UnityEngine
         internal bool Awoken => awoken;
     }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         internal GameObject go;
         internal Transform tr;
@@ -303,7 +303,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public partial class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> children = new List<Transform>();
         Transform parentTr;
@@ -350,7 +350,7 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         bool on = true;
         internal bool started;
@@ -381,7 +381,7 @@ namespace UnityEngine
         }
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         public void Invoke(string method, float delay) => Send(this, method);
         public bool IsInvoking(string method) => false;
@@ -389,12 +389,12 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) { while (routine.MoveNext()) { } return new Coroutine(); }
     }
 
-    public sealed class Coroutine { }
+    public sealed partial class Coroutine { }
 }
 
 namespace UnityEngine
 {
-    public class ScriptableObject : Object
+    public partial class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }

@@ -33,7 +33,7 @@ namespace UnityEngine
         }
     }
 
-    public class Collider : Component
+    public partial class Collider : Component
     {
         public bool enabled = true;
         public bool isTrigger;
@@ -42,9 +42,9 @@ namespace UnityEngine
         public Bounds bounds => new Bounds(transform.position + center, size);
         public Rigidbody attachedRigidbody => GetComponent<Rigidbody>();
     }
-    public class BoxCollider : Collider { }
-    public class MeshCollider : Collider { }
-    public class Rigidbody : Component { public Vector3 velocity; }
+    public partial class BoxCollider : Collider { }
+    public partial class MeshCollider : Collider { }
+    public partial class Rigidbody : Component { public Vector3 velocity; }
 
     public struct RaycastHit
     {
@@ -54,7 +54,7 @@ namespace UnityEngine
         public Transform transform => collider != null ? collider.transform : null;
     }
 
-    public static class Physics
+    public static partial class Physics
     {
         static IEnumerable<Collider> Live(int mask, QueryTriggerInteraction q) =>
             Object.FindObjectsByType<Collider>(FindObjectsSortMode.None)

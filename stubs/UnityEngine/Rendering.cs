@@ -5,18 +5,18 @@ using System;
 
 namespace UnityEngine
 {
-    public class Renderer : Component
+    public partial class Renderer : Component
     {
         public bool enabled = true;
         public Material sharedMaterial;
     }
-    public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
-    public class TrailRenderer : Renderer { }
-    public class LineRenderer : Renderer { }
-    public class ParticleSystemRenderer : Renderer { }
+    public partial class MeshRenderer : Renderer { }
+    public partial class SkinnedMeshRenderer : Renderer { }
+    public partial class TrailRenderer : Renderer { }
+    public partial class LineRenderer : Renderer { }
+    public partial class ParticleSystemRenderer : Renderer { }
 
-    public class Light : Behaviour
+    public partial class Light : Behaviour
     {
         public float intensity = 1f, range = 10f;
     }
@@ -24,7 +24,7 @@ namespace UnityEngine
     public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
-    public class ParticleSystem : Component
+    public partial class ParticleSystem : Component
     {
         internal int maxParticles = 1000;
         internal ParticleSystemCullingMode culling = ParticleSystemCullingMode.Automatic;
@@ -87,7 +87,7 @@ namespace UnityEngine
         }
     }
 
-    public class LODGroup : Component
+    public partial class LODGroup : Component
     {
         LOD[] lods = new LOD[0];
         public int lodCount => lods.Length;
@@ -96,14 +96,14 @@ namespace UnityEngine
         public void RecalculateBounds() { }
     }
 
-    public static class QualitySettings
+    public static partial class QualitySettings
     {
         public static float lodBias = 1f;
         public static int maximumLODLevel;
         public static float shadowDistance = 150f;
     }
 
-    public class Camera : Behaviour
+    public partial class Camera : Behaviour
     {
         float[] cull = new float[32];
         public static Camera main;
@@ -121,10 +121,10 @@ namespace UnityEngine.Rendering
 namespace UnityEngine.SceneManagement
 {
     public struct Scene { public string name; }
-    public static class SceneManager { public static Scene GetActiveScene() => new Scene { name = "main" }; }
+    public static partial class SceneManager { public static Scene GetActiveScene() => new Scene { name = "main" }; }
 }
 
 namespace UnityEngine.EventSystems
 {
-    public class EventSystem : MonoBehaviour { public static EventSystem current; }
+    public partial class EventSystem : MonoBehaviour { public static EventSystem current; }
 }

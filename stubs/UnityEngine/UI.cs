@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class RectTransform : Transform
+    public partial class RectTransform : Transform
     {
         public Vector2 sizeDelta = new Vector2(100, 100);
         public Vector2 pivot = new Vector2(0.5f, 0.5f);
@@ -24,7 +24,7 @@ namespace UnityEngine
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
-    public class Canvas : Behaviour
+    public partial class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
         public static event WillRenderCanvases willRenderCanvases;
@@ -33,7 +33,7 @@ namespace UnityEngine
         internal static void SendWillRenderCanvases() => willRenderCanvases?.Invoke();
     }
 
-    public class CanvasRenderer : Component
+    public partial class CanvasRenderer : Component
     {
         public bool cull;
         /// <summary>Alpha inherited from the groups above; no groups are modelled, so it is set directly.</summary>
@@ -41,7 +41,7 @@ namespace UnityEngine
         public float GetInheritedAlpha() => inheritedAlpha;
     }
 
-    public static class RectTransformUtility
+    public static partial class RectTransformUtility
     {
         /// <summary>An overlay canvas draws in screen pixels, so world and screen coordinates agree.</summary>
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? (Vector2)worldPoint : (Vector2)cam.WorldToScreenPoint(worldPoint);
@@ -50,18 +50,18 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
-    public class Graphic : Behaviour
+    public partial class Graphic : Behaviour
     {
         public Color color = Color.white;
         public RectTransform rectTransform => transform as RectTransform;
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
     }
-    public class Image : Graphic { public Sprite sprite; }
-    public class RawImage : Graphic { }
-    public class Text : Graphic { public string text = ""; }
-    public class Selectable : Behaviour { public bool interactable = true; }
-    public class Button : Selectable { }
-    public class Toggle : Selectable { public bool isOn; }
-    public class LayoutGroup : Behaviour { }
-    public class VerticalLayoutGroup : LayoutGroup { }
+    public partial class Image : Graphic { public Sprite sprite; }
+    public partial class RawImage : Graphic { }
+    public partial class Text : Graphic { public string text = ""; }
+    public partial class Selectable : Behaviour { public bool interactable = true; }
+    public partial class Button : Selectable { }
+    public partial class Toggle : Selectable { public bool isOn; }
+    public partial class LayoutGroup : Behaviour { }
+    public partial class VerticalLayoutGroup : LayoutGroup { }
 }
