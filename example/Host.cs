@@ -46,8 +46,11 @@ namespace Example
             return menu;
         }
 
-        /// <summary>Leaves the menu and loads a world with its systems and a local player at the spot.</summary>
-        public static Player EnterWorld(Vector3 spawn = default)
+        /// <summary>
+        /// Leaves the menu and loads a world with its systems and a local player at the spot; load
+        /// registers the world's prefabs with the scene before the player spawns.
+        /// </summary>
+        public static Player EnterWorld(Vector3 spawn = default, System.Action<ZNetScene> load = null)
         {
             if (FejdStartup.instance != null) Object.Destroy(FejdStartup.instance.gameObject);
             new ZDOMan(1001);
@@ -71,6 +74,7 @@ namespace Example
             tomb.GetComponent<Container>().m_width = 8;
             tomb.GetComponent<Container>().m_height = 4;
             GameObject playerPrefab = AddPrefab("Player", typeof(ZNetView), typeof(Player));
+            load?.Invoke(ZNetScene.instance);
             ZoneSystem.instance.SetZoneLoaded(ZoneSystem.GetZone(spawn), true);
             Player player = Object.Instantiate(playerPrefab, spawn, Quaternion.identity).GetComponent<Player>();
             player.m_tombstone = tomb;
