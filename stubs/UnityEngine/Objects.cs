@@ -50,7 +50,7 @@ namespace UnityEngine
             copy.name = src.name + "(Clone)";
             if (position.HasValue) copy.transform.position = position.Value;
             if (rotation.HasValue) copy.transform.rotation = rotation.Value;
-            foreach (var c in map.Values.OfType<Component>()) if (!(c is Transform)) Remap(c, map);
+            foreach (var c in map.Values.OfType<Component>().ToList()) if (!(c is Transform)) Remap(c, map);
             copy.Wake();
             return original is GameObject ? copy : (Object)map[original];
         }
