@@ -147,12 +147,11 @@ namespace Tests
             Assert.True(Cell("Recipe_Sword|$item_sword").transform.Find("magicItemIconBG").gameObject.activeSelf);
             Assert.Null(Cell("Recipe_Axe|$item_axe").transform.Find("magicItemIconBG"));
 
-            API.ApplyMagicItemBackgroundToIcon(gui.m_recipeIcon.gameObject, sword);
-            GameObject bg = gui.m_recipeIcon.transform.parent.Find("magicItemIconBG").gameObject;
+            gui.m_selectedRecipe = new System.Collections.Generic.KeyValuePair<Recipe, ItemDrop.ItemData>(CraftCategories.Rows[0], sword);
             Engine.Step();
+            GameObject bg = gui.m_recipeIcon.transform.parent.Find("magicItemIconBG").gameObject;
             Assert.False(bg.activeSelf);
             gui.m_crafting.Find("PT_CraftGrid").gameObject.SetActive(false);
-            API.ApplyMagicItemBackgroundToIcon(gui.m_recipeIcon.gameObject, sword);
             Engine.Step();
             Assert.True(bg.activeSelf);
         });

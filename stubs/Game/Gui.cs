@@ -37,6 +37,7 @@ public partial class InventoryGui : MonoBehaviour
     public InventoryGrid m_playerGrid;
     public Image m_recipeIcon;
     public RectTransform m_crafting;
+    public KeyValuePair<Recipe, ItemDrop.ItemData> m_selectedRecipe;
     public bool m_visible;
 
     void Awake() => instance = this;

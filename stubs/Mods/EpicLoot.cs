@@ -1,5 +1,8 @@
-// Stand-in for Epic Loot's public API: the rarity background it draws behind an item's icon.
+// Stand-in for Epic Loot: its public API with the rarity background it draws behind an item's icon, and
+// its own hook that draws it behind the selected recipe's icon.
 using System.Collections.Generic;
+using BepInEx;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -28,6 +31,22 @@ namespace EpicLoot
             }
             bg.gameObject.SetActive(magic);
             if (magic) bg.GetComponent<Image>().color = Colors[rarity];
+        }
+    }
+
+    [BepInPlugin("epicloot", "Epic Loot", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+        void Awake() => new Harmony("epicloot").PatchCategory(typeof(Plugin).Assembly, "epicloot");
+    }
+
+    [HarmonyPatch(typeof(InventoryGui), "UpdateRecipe"), HarmonyPatchCategory("epicloot")]
+    static class RecipeIconBackground
+    {
+        static void Postfix(InventoryGui __instance)
+        {
+            ItemDrop.ItemData item = __instance.m_selectedRecipe.Value ?? __instance.m_selectedRecipe.Key?.m_item?.m_itemData;
+            if (__instance.m_recipeIcon != null && item != null) API.ApplyMagicItemBackgroundToIcon(__instance.m_recipeIcon.gameObject, item);
         }
     }
 }
