@@ -39,7 +39,6 @@ namespace BepInEx
         public static string GameRootPath { get; private set; } = Directory.GetCurrentDirectory();
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
         internal static void SetGameRoot(string root) => GameRootPath = Path.GetFullPath(root);
     }
 

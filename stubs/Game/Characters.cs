@@ -20,7 +20,6 @@ public partial class Character : MonoBehaviour
     public virtual bool IsPlayer() => false;
     public bool IsDead() => m_health <= 0f;
     public float GetHealth() => m_health;
-    public void SetHealth(float hp) => m_health = hp;
     public void Damage(float hp) => m_health -= hp;
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();
     public Faction GetFaction() => m_faction;
@@ -89,7 +88,6 @@ public partial class Player : Humanoid
         m_teleporting = true;
         m_teleportTargetPos = pos;
     }
-    public bool IsTeleporting() => m_teleporting;
 
     void Update()
     {
@@ -109,7 +107,6 @@ public partial class BaseAI : MonoBehaviour
 {
     public bool m_alerted;
     public bool IsAlerted() => m_alerted;
-    public void SetAlerted(bool alert) => m_alerted = alert;
     public static bool IsEnemy(Character a, Character b) => a.GetFaction() != b.GetFaction();
 }
 

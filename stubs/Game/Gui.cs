@@ -107,10 +107,7 @@ public partial class MessageHud : MonoBehaviour
     public void ShowMessage(MessageType type, string text) => m_shown.Add(type + ": " + text);
 }
 
-public struct PlatformUserID
-{
-    public string m_userID;
-}
+public struct PlatformUserID { }
 
 public partial class Minimap : MonoBehaviour
 {

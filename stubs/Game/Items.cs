@@ -77,7 +77,6 @@ public partial class ItemDrop : MonoBehaviour
         public int m_variant;
         public int m_worldLevel;
         public long m_crafterID;
-        public string m_crafterName = "";
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
@@ -96,7 +95,6 @@ public partial class ItemDrop : MonoBehaviour
         {
             public string m_name = "";
             public int m_maxStackSize = 1;
-            public float m_weight = 1f;
         }
     }
 }
@@ -117,7 +115,6 @@ public partial class Inventory
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
@@ -265,8 +262,6 @@ public partial class ShieldGenerator : MonoBehaviour
     void Awake() => m_nview = GetComponent<ZNetView>();
     void Update() => UpdateShield();
 
-    /// <summary>The shield shows the saved fuel, or the default while none is saved.</summary>
-    public float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, m_defaultFuel) : 0f;
 
     void UpdateShield()
     {
@@ -301,5 +296,4 @@ public partial class PrivateArea : MonoBehaviour
 public partial class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
 }

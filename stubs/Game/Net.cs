@@ -100,7 +100,6 @@ public partial class ZDO
     public long GetOwner() => owner;
     public void SetOwner(long uid) => owner = uid;
     public bool IsOwner() => owner == ZDOMan.GetSessionID();
-    public bool HasOwner() => owner != 0;
 
     public void Set(int hash, float v) => values[hash] = v;
     public void Set(int hash, int v) => values[hash] = v;
@@ -129,12 +128,6 @@ public partial class ZDO
     public string GetString(string name, string def = "") => GetString(name.GetStableHashCode(), def);
     public Vector3 GetVec3(string name, Vector3 def) => GetVec3(name.GetStableHashCode(), def);
 
-    public ZPackage Serialize()
-    {
-        var p = new ZPackage { Prefab = prefab, Position = position };
-        foreach (var kv in values) p.Values[kv.Key] = kv.Value;
-        return p;
-    }
     /// <summary>Takes the state of a ZDO sent by another peer.</summary>
     public void Deserialize(ZPackage pkg)
     {
@@ -285,7 +278,6 @@ public partial class ZNetScene : MonoBehaviour
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) && v != null ? v : null;
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     internal void RemoveInstance(ZDO zdo) { if (zdo != null) m_instances.Remove(zdo); }
-    public int InstanceCount => m_instances.Count;
 
     /// <summary>Creates the live object of a ZDO that has none yet, from its prefab.</summary>
     public GameObject CreateObject(ZDO zdo)
@@ -324,7 +316,6 @@ public partial class ZNet : MonoBehaviour
     void OnDestroy() { if (instance == this) instance = null; }
 
     public DateTime GetTime() => epoch.AddSeconds(Time.time);
-    public bool IsServer() => true;
 
     public void Save(bool sync, bool saveOtherPlayerProfiles, bool waitForNextFrame) => SaveWorld(sync);
 
@@ -360,7 +351,6 @@ public partial class ZoneSystem : MonoBehaviour
         m_globalKeys.Add(name.ToLowerInvariant().Trim());
         m_sentKeys.Add(name);
     }
-    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant().Trim());
 }
 
 public partial class Game : MonoBehaviour

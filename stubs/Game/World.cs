@@ -21,7 +21,6 @@ public partial class Localization
     Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
     public static Localization instance => m_instance ??= new Localization();
-    public string GetSelectedLanguage() => m_language;
 
     /// <summary>Loads the current language's column from every translation file.</summary>
     public void SetupLanguage(string language)

@@ -38,7 +38,6 @@ namespace UnityEngine
         public static float time, deltaTime, unscaledTime, unscaledDeltaTime, realtimeSinceStartup, fixedDeltaTime = 0.02f;
         public static float timeScale = 1f;
         public static int frameCount;
-        public static double timeAsDouble => time;
         internal static void Advance(float dt)
         {
             frameCount++;
@@ -81,8 +80,6 @@ namespace UnityEngine
         internal static void EndFrame() => down.Clear();
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => false;
-        public static bool anyKey => held.Count > 0;
     }
 
     public enum KeyCode
@@ -153,6 +150,4 @@ namespace UnityEngine
     }
 
     public partial class Sprite : Object { }
-    public partial class Material : Object { }
-    public partial class Mesh : Object { }
 }

@@ -33,7 +33,6 @@ namespace UnityEngine
 
         public static void Destroy(Object o) { if (!Dead(o)) o.DestroyNow(); }
         public static void Destroy(Object o, float delay) => Destroy(o);
-        public static void DestroyImmediate(Object o) => Destroy(o);
         internal virtual void DestroyNow() { destroyed = true; }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
@@ -327,7 +326,6 @@ namespace UnityEngine
             set => localPosition = parentTr == null ? value : value - parentTr.position;
         }
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 lossyScale => Vector3.one;
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
         public Transform root => parentTr == null ? this : parentTr.root;
@@ -341,12 +339,9 @@ namespace UnityEngine
             }
             return t;
         }
-        public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parentTr) if (t == p) return true; return false; }
         // No rotation or scale is modelled: local space is world space moved to the object's position.
         public Vector3 InverseTransformPoint(Vector3 p) => p - position;
-        public Vector3 TransformPoint(Vector3 p) => position + p;
         public Vector3 TransformVector(Vector3 v) => v;
-        public Vector3 InverseTransformVector(Vector3 v) => v;
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 
@@ -355,7 +350,6 @@ namespace UnityEngine
         bool on = true;
         internal bool started;
         public bool enabled { get => on; set => on = value; }
-        public bool isActiveAndEnabled => on && gameObject.activeInHierarchy;
 
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
@@ -381,15 +375,8 @@ namespace UnityEngine
         }
     }
 
-    public partial class MonoBehaviour : Behaviour
-    {
-        public void Invoke(string method, float delay) => Send(this, method);
-        public bool IsInvoking(string method) => false;
-        public void CancelInvoke() { }
-        public Coroutine StartCoroutine(IEnumerator routine) { while (routine.MoveNext()) { } return new Coroutine(); }
-    }
+    public partial class MonoBehaviour : Behaviour { }
 
-    public sealed partial class Coroutine { }
 }
 
 namespace UnityEngine

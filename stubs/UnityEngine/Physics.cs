@@ -24,7 +24,6 @@ namespace UnityEngine
             Array.Copy(used, names, used.Length);
         }
         public static int NameToLayer(string name) => Array.IndexOf(names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;
@@ -40,11 +39,9 @@ namespace UnityEngine
         /// <summary>Centre (relative to the object) and size of the collider's box.</summary>
         public Vector3 center, size = Vector3.one;
         public Bounds bounds => new Bounds(transform.position + center, size);
-        public Rigidbody attachedRigidbody => GetComponent<Rigidbody>();
     }
     public partial class BoxCollider : Collider { }
     public partial class MeshCollider : Collider { }
-    public partial class Rigidbody : Component { public Vector3 velocity; }
 
     public struct RaycastHit
     {

@@ -8,7 +8,6 @@ namespace UnityEngine
     public partial class Renderer : Component
     {
         public bool enabled = true;
-        public Material sharedMaterial;
     }
     public partial class MeshRenderer : Renderer { }
     public partial class SkinnedMeshRenderer : Renderer { }
@@ -16,10 +15,7 @@ namespace UnityEngine
     public partial class LineRenderer : Renderer { }
     public partial class ParticleSystemRenderer : Renderer { }
 
-    public partial class Light : Behaviour
-    {
-        public float intensity = 1f, range = 10f;
-    }
+    public partial class Light : Behaviour { }
 
     public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
@@ -90,7 +86,6 @@ namespace UnityEngine
     public partial class LODGroup : Component
     {
         LOD[] lods = new LOD[0];
-        public int lodCount => lods.Length;
         public LOD[] GetLODs() => (LOD[])lods.Clone();
         public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone();
         public void RecalculateBounds() { }
