@@ -76,26 +76,15 @@ namespace Tests
         });
 
         [Fact]
-        public void J13_AscendedItemsShowOnTheEnchantTable() => Sandbox.Run(() =>
+        public void J13_AscendedItemsShowOnTheEnchantTableOnly() => Sandbox.Run(() =>
         {
             World.Play();
             Crafting();
             ItemDrop.ItemData axe = Give("Axe", ItemAscension.Key, "1"), sword = Give("Sword");
-            Row("Recipe_Enchant_Eikthyr_Axe_3", axe);
+            foreach (string r in new[] { "Recipe_Axe", "Recipe_Ascend_Axe", "Recipe_Disenchant_Axe", "Recipe_Enchant_Elder_Axe_2" }) Row(r, axe);
             Row("Recipe_Enchant_Eikthyr_Sword_3", sword);
             InventoryGui.instance.Show();
-            Assert.Equal(new[] { "Recipe_Enchant_Eikthyr_Axe_3|$item_axe", "Recipe_Enchant_Eikthyr_Sword_3|$item_sword" }, Cells());
-        });
-
-        [Fact]
-        public void J13_OnlyEnchantRecipesLetAscendedItemsThrough() => Sandbox.Run(() =>
-        {
-            World.Play();
-            Crafting();
-            ItemDrop.ItemData axe = Give("Axe", ItemAscension.Key, "1");
-            foreach (string r in new[] { "Recipe_Axe", "Recipe_Ascend_Axe", "Recipe_Disenchant_Axe", "Recipe_Enchant_Elder_Axe_2" }) Row(r, axe);
-            InventoryGui.instance.Show();
-            Assert.Equal(new[] { "Recipe_Ascend_Axe|$item_axe", "Recipe_Enchant_Elder_Axe_2|$item_axe" }, Cells());
+            Assert.Equal(new[] { "Recipe_Ascend_Axe|$item_axe", "Recipe_Enchant_Elder_Axe_2|$item_axe", "Recipe_Enchant_Eikthyr_Sword_3|$item_sword" }, Cells());
         });
 
         [Fact]
