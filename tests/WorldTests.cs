@@ -195,24 +195,14 @@ namespace Tests
         });
 
         [Fact]
-        public void J38_KeyAlreadySetIsNotSentAgain() => Sandbox.Run(() =>
+        public void J38_KeyAlreadySetLowerCasedAndTrimmedIsNotSentAgain() => Sandbox.Run(() =>
         {
             World.Play();
             Engine.Run(2f);
             ZoneSystem.instance.SetGlobalKey("defeated_troll");
-            ZoneSystem.instance.SetGlobalKey("defeated_troll");
+            ZoneSystem.instance.SetGlobalKey(" DEFEATED_Troll ");
             ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
             Assert.Equal(new[] { "defeated_troll", "defeated_eikthyr" }, ZoneSystem.instance.m_sentKeys);
-        });
-
-        [Fact]
-        public void J38_KeyIsComparedLowerCasedAndTrimmed() => Sandbox.Run(() =>
-        {
-            World.Play();
-            Engine.Run(2f);
-            ZoneSystem.instance.SetGlobalKey("Defeated_Troll");
-            ZoneSystem.instance.SetGlobalKey(" DEFEATED_troll ");
-            Assert.Single(ZoneSystem.instance.m_sentKeys);
         });
 
         [Fact]
