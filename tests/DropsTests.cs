@@ -142,7 +142,7 @@ namespace Tests
             CtrlG();
             Assert.All(d, x => Assert.True(x == null));
             TombStone g = Assert.Single(Graves());
-            Assert.Equal("Лут", g.GetOwnerName());
+            Assert.Equal("Лут", g.GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_ownerName, ""));
             Assert.True(g.GetComponent<ZNetView>().GetZDO().GetBool("sf.grave"));
             Assert.Equal(new[] { 10, 50, 10 }, g.GetComponent<Container>().GetInventory().GetAllItems().Select(i => i.m_stack));
             Assert.Equal("Center: Упаковано стаков: 3, новых могил: 1", MessageHud.instance.m_shown.Last());

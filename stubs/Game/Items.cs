@@ -236,7 +236,6 @@ public partial class TombStone : MonoBehaviour
         m_nview.GetZDO().Set(ZDOVars.s_ownerName, ownerName);
         m_nview.GetZDO().Set(ZDOVars.s_owner, ownerUID);
     }
-    public string GetOwnerName() => m_nview.GetZDO().GetString(ZDOVars.s_ownerName, "");
 }
 
 public partial class Piece : MonoBehaviour

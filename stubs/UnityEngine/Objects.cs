@@ -132,30 +132,27 @@ namespace UnityEngine
         public GameObject gameObject => this;
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name) : this(name, false) { }
-        public GameObject(string name, params Type[] components) : this(name, false)
+        public GameObject(string name) : this(name, false, false) { }
+        public GameObject(string name, params Type[] components) : this(name, false, false)
         {
             foreach (Type t in components) AddComponent(t);
         }
-        GameObject(string name, bool asset)
+        GameObject(string name, bool asset, bool rect)
         {
             this.name = name;
             isAsset = asset;
-            transform = typeof(RectTransform).IsAssignableFrom(RectRequest) ? new RectTransform() : new Transform();
-            RectRequest = null;
+            transform = rect ? new RectTransform() : new Transform();
             transform.Attach(this);
             components.Add(transform);
             if (!asset) { scene.Add(this); awoken = true; }
         }
-        [ThreadStatic] internal static Type RectRequest;
 
         /// <summary>A prefab as the game keeps it: an asset outside the scene, woken only in its copies.</summary>
-        public static GameObject CreatePrefab(string name) => new GameObject(name, true);
+        public static GameObject CreatePrefab(string name) => new GameObject(name, true, false);
         /// <summary>A scene object whose transform is a RectTransform, as UI objects have.</summary>
         public static GameObject CreateUI(string name, Transform parent = null)
         {
-            RectRequest = typeof(RectTransform);
-            var go = new GameObject(name);
+            var go = new GameObject(name, false, true);
             if (parent != null) go.transform.SetParent(parent, false);
             return go;
         }
@@ -215,14 +212,11 @@ namespace UnityEngine
         // with its copy so that references can be pointed at the copies.
         internal GameObject CopyTree(Dictionary<object, object> map, Transform parent)
         {
-            var go = new GameObject(name, false);
+            var go = new GameObject(name, false, transform is RectTransform);
             if (transform is RectTransform srt)
             {
-                go.components.Remove(go.transform);
-                var rt = new RectTransform { sizeDelta = srt.sizeDelta, pivot = srt.pivot };
-                typeof(GameObject).GetField("<transform>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(go, rt);
-                rt.Attach(go);
-                go.components.Insert(0, rt);
+                ((RectTransform)go.transform).sizeDelta = srt.sizeDelta;
+                ((RectTransform)go.transform).pivot = srt.pivot;
             }
             go.awoken = false;
             go.layer = layer;

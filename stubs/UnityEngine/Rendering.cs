@@ -34,7 +34,6 @@ namespace UnityEngine
         public CollisionModule collision => new CollisionModule(this);
         public LightsModule lights => new LightsModule(this);
 
-        public void Play() => isPlaying = true;
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior)
         {
             isPlaying = false;
