@@ -45,10 +45,10 @@ namespace StutterFixes
                         }
                     }
                 }
-                // The log type number is part of the key, so identical text at different levels is
+                // The log type name is part of the key, so identical text at different levels is
                 // counted separately. The "U" and "X" prefixes keep these keys apart from
                 // exception keys.
-                if (text != null && !LogDedup.Allow("U" + (int)t + text, null))
+                if (text != null && !LogDedup.Allow("U" + t + text, null))
                     return;
                 Inner.LogFormat(t, ctx, format, args);
             }

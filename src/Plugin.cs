@@ -391,11 +391,11 @@ namespace StutterFixes
         /// </summary>
         private void InstallLogFilter()
         {
-            // Splits on '|' and drops empty pieces before trimming. For example, "A | B||" gives
+            // Splits on '|', trims the pieces and drops those left empty. For example, "A | B| |" gives
             // "A" and "B".
             string[] pats = cfgPatterns.Value.Split(new char[] { '|' },
                 StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < pats.Length; i++) pats[i] = pats[i].Trim();
+            pats = pats.Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
             // With the filter option off, the handler still goes in but drops nothing by prefix.
             if (!cfgLogFilter.Value) pats = new string[0];
             // The current handler is captured as Inner before it is replaced; reversing these two

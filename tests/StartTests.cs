@@ -44,7 +44,9 @@ namespace Tests
         [Fact]
         public void J04_KnownSpamIsDroppedButErrorsAndExceptionsNeverAre() => Sandbox.Run(() =>
         {
-            World.Start();
+            // A blank entry between two bars is dropped like an empty one.
+            World.Start("Log spam/MessagesStartingWith=Boss Spirits: No recognized selected Forsaken Power | | The character used for Ellipsis");
+            Assert.Contains("Log spam filter installed: 2 patterns.", World.Lines);
             UnityEngine.Debug.Log("Boss Spirits: No recognized selected Forsaken Power for Bonemass");
             UnityEngine.Debug.LogWarning("The character used for Ellipsis is not available in font asset X");
             UnityEngine.Debug.Log("Something worth reading");
@@ -76,6 +78,11 @@ namespace Tests
             Assert.Equal(2, World.Count("Took 10"));
             Assert.Equal(4, World.Count("Crash 1"));
             Assert.Equal(1, World.Count("Took 1 s"));
+            // Unity lines too; the same text at two levels is counted apart.
+            for (int i = 0; i < 3; i++) UnityEngine.Debug.LogWarning("Missing sound sfx_drum");
+            for (int i = 0; i < 3; i++) UnityEngine.Debug.LogError("Missing sound sfx_drum");
+            Assert.Equal(new[] { "Warning", "Warning", "Error", "Error" },
+                World.UnityLines.Where(l => l.EndsWith("sfx_drum")).Select(l => l.Split(':')[0]));
 
             Thread.Sleep(5200);
             Engine.Step();
