@@ -108,11 +108,14 @@ namespace Tests
         {
             World.Play();
             Engine.Run(2f);
-            Container a = Crate(0f, 4, 2, "wreck1", 3), b = Crate(4f, 4, 2, "wreck2", 2), far = Crate(30f, 4, 2, "wreck3", 1);
+            Container a = Crate(0f, 4, 2, "wreck1", 3), b = Crate(4f, 4, 2, "wreck2", 2), far = Crate(30f, 4, 2, "wreck3", 1),
+                used = Crate(-2f, 4, 2, null, 1), foreign = Crate(2f, 4, 2, null, 1);
+            used.m_inUse = true;
+            foreign.GetComponent<ZNetView>().GetZDO().SetOwner(77);
             Engine.Run(4f);
             Assert.True(b == null);
             Assert.Equal(5, a.GetInventory().NrOfItems());
-            Assert.Equal(1, far.GetInventory().NrOfItems());
+            Assert.All(new[] { far, used, foreign }, c => Assert.Equal(1, c.GetInventory().NrOfItems()));
             Assert.Equal(new[] { "wreck1", "wreck3" }, WorldKeys.Keys.OrderBy(k => k));
             Assert.Contains(World.Lines, l => l == "Cargo crates merged: 1");
         });
@@ -138,15 +141,21 @@ namespace Tests
         {
             World.Play();
             Engine.Run(2f);
-            ItemDrop[] d = { Drop("Wood", 30, 5f, 5f), Drop("Wood", 30, 10f, 5f), Drop("Stone", 10, 15f, 5f) };
+            ItemDrop[] d = { Drop("Wood", 30, 5f, 5f), Drop("Wood", 30, 10f, 5f), Drop("Stone", 10, 15f, 5f), Drop("Resin", 3, -10f, 5f) };
+            ItemDrop foreign = Drop("Flint", 2, 20f, 5f), far = Drop("Flint", 2, 250f, 5f);
+            foreign.GetComponent<ZNetView>().GetZDO().SetOwner(77);
             CtrlG();
             Assert.All(d, x => Assert.True(x == null));
-            TombStone g = Assert.Single(Graves());
+            Assert.True(foreign != null && far != null);
+            TombStone[] graves = Graves().OrderBy(t => t.transform.position.x).ToArray();
+            Assert.Equal(2, graves.Length);
+            Assert.Equal(3, graves[0].GetComponent<Container>().GetInventory().GetAllItems().Single().m_stack);
+            TombStone g = graves[1];
             Assert.Equal("Лут", g.GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_ownerName, ""));
             Assert.True(g.GetComponent<ZNetView>().GetZDO().GetBool("sf.grave"));
             Assert.Equal(new[] { 10, 50, 10 }, g.GetComponent<Container>().GetInventory().GetAllItems().Select(i => i.m_stack));
-            Assert.Equal("Center: Упаковано стаков: 3, новых могил: 1", MessageHud.instance.m_shown.Last());
-            Assert.Equal(g.transform.position, Minimap.instance.GetPins().Single().m_pos);
+            Assert.Equal("Center: Упаковано стаков: 4, новых могил: 2", MessageHud.instance.m_shown.Last());
+            Assert.Equal(graves.Select(t => t.transform.position), Minimap.instance.GetPins().Select(p => p.m_pos).OrderBy(v => v.x));
         });
 
         [Fact]

@@ -35,10 +35,10 @@ namespace Tests
             Host.Boot(Path.GetFullPath(Path.Combine(dir, "..", "..")));
             Assert.Equal(12, World.Setting<int>("Smoke", "MaxSmokePuffs").Value);
 
-            // A second start finds stutterfixes.cfg and leaves it as it is.
+            // A second start finds stutterfixes.cfg beside a legacy file and leaves it as it is.
             File.WriteAllText(Path.Combine(dir, "legacyone.stutterfixes.cfg"), "[Smoke]\nMaxSmokePuffs = 5\n");
-            var again = new BepInEx.Configuration.ConfigFile(Path.Combine(dir, "stutterfixes.cfg"), false);
-            Assert.Equal(12, again.Bind("Smoke", "MaxSmokePuffs", 40, "").Value);
+            Host.Boot(Path.GetFullPath(Path.Combine(dir, "..", "..")), false);
+            Assert.Equal(12, World.Setting<int>("Smoke", "MaxSmokePuffs").Value);
         });
 
         [Fact]

@@ -58,11 +58,12 @@ namespace Tests
         {
             World.Play();
             var loc = Translations();
-            Assert.Equal("Hallo", loc.TranslateSingleId("hello", "German"));
-            Assert.Equal("Hello", loc.TranslateSingleId("hello", "Klingon"));
+            loc.SetupLanguage("German");
+            Assert.Equal("Hello", loc.TranslateSingleId("hello", "English"));
+            Assert.Equal("Hallo", loc.TranslateSingleId("hello", "Klingon"));
             Localization.m_localizationSettings.Localizations[0].text = "key,English,German,Klingon\nhello,Hi,Servus,nuqneH\n";
-            Assert.Equal("Hallo", loc.TranslateSingleId("$hello", " german"));
-            Assert.Equal("Hello", loc.TranslateSingleId("hello", "Klingon"));
+            Assert.Equal("Hello", loc.TranslateSingleId("$hello", " english"));
+            Assert.Equal("Hallo", loc.TranslateSingleId("hello", "Klingon"));
             Assert.Equal(1, World.Count("Language 'Klingon' not found"));
         });
 
