@@ -115,8 +115,12 @@ namespace Tests
             Assert.Equal(new[] { "FastIsSwim" }, prefixes.Select(x => x.PatchMethod.Name));
             p.SetSwimTimer(0.2f);
             Assert.True(p.EquipItem(Item("$item_sword", 1)));
-            AccessTools.Method(typeof(Humanoid), "UpdateEquipment").Invoke(p, new object[] { 0.02f });
+            var npc = new GameObject("npc").AddComponent<Humanoid>();
+            Assert.True(npc.EquipItem(Item("$item_club", 1)));
+            npc.SetSwimTimer(0.2f);
+            Engine.Step();
             Assert.NotNull(p.m_rightItem);
+            Assert.Null(npc.m_rightItem);
             Assert.True(p.IsSwimming());
         });
 

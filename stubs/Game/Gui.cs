@@ -169,7 +169,6 @@ public partial class FejdStartup : MonoBehaviour
 {
     public static FejdStartup instance;
     public GameObject m_menuList;
-    public bool m_started;
 
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
@@ -177,7 +176,6 @@ public partial class FejdStartup : MonoBehaviour
     /// <summary>Opens the main menu.</summary>
     void Start()
     {
-        m_started = true;
         if (m_menuList != null) m_menuList.SetActive(true);
     }
 }

@@ -106,8 +106,6 @@ public partial class Inventory
     int m_height;
     readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
-    /// <summary>How many times the inventory has told its listeners that it changed.</summary>
-    public int ChangedCount;
 
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
 
@@ -190,7 +188,6 @@ public partial class Inventory
 
     void Changed()
     {
-        ChangedCount++;
         m_onChanged?.Invoke();
     }
 }

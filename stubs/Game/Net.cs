@@ -3,7 +3,6 @@
 // (prefabs and live instances), ZNet (world time and saving) and ZoneSystem (zones and global keys).
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 
@@ -40,9 +39,8 @@ public struct Vector2s : IEquatable<Vector2s>
 
 public struct SimulationDistance
 {
-    public int m_area, m_distantArea;
-    public bool m_includeDistant;
-    public SimulationDistance(int area, int distantArea, bool includeDistant) { m_area = area; m_distantArea = distantArea; m_includeDistant = includeDistant; }
+    public int m_area;
+    public SimulationDistance(int area, int distantArea, bool includeDistant) { m_area = area; }
 }
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -83,7 +81,6 @@ public partial class ZDO
     Vector3 position;
     internal bool valid = true;
     public ZDOID m_uid;
-    public bool Persistent = true;
 
     public ZDO(ZDOID id, Vector3 position) { m_uid = id; this.position = position; }
 
@@ -230,7 +227,6 @@ public partial class ZDOMan
 public partial class ZNetView : MonoBehaviour
 {
     ZDO m_zdo;
-    public bool m_persistent = true;
     /// <summary>Set by ZNetScene before it creates the object of an existing ZDO.</summary>
     internal static ZDO initZDO;
 
@@ -238,11 +234,7 @@ public partial class ZNetView : MonoBehaviour
     {
         if (ZDOMan.instance == null) return;
         if (initZDO != null) { m_zdo = initZDO; initZDO = null; }
-        else
-        {
-            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, ZNetScene.PrefabName(gameObject).GetStableHashCode());
-            m_zdo.Persistent = m_persistent;
-        }
+        else m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, ZNetScene.PrefabName(gameObject).GetStableHashCode());
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
 
@@ -308,7 +300,6 @@ public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     static readonly DateTime epoch = new DateTime(2026, 1, 1);
-    public string m_worldSavePath = "";
     /// <summary>Each world save done, with the time it was done at.</summary>
     public readonly List<string> m_saves = new List<string>();
 
@@ -324,7 +315,6 @@ public partial class ZNet : MonoBehaviour
         string line = "world saved at " + Time.time.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)
             + " s: " + (ZDOMan.instance?.Count ?? 0) + " objects";
         m_saves.Add(line);
-        if (!string.IsNullOrEmpty(m_worldSavePath)) File.AppendAllText(m_worldSavePath, line + "\n");
     }
 }
 

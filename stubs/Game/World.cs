@@ -17,7 +17,6 @@ public partial class Localization
 {
     static Localization m_instance;
     public static LocalizationSettings m_localizationSettings;
-    string m_language = "English";
     Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
     public static Localization instance => m_instance ??= new Localization();
@@ -25,7 +24,6 @@ public partial class Localization
     /// <summary>Loads the current language's column from every translation file.</summary>
     public void SetupLanguage(string language)
     {
-        m_language = language;
         m_translations = new Dictionary<string, string>();
         foreach (TextAsset asset in m_localizationSettings?.Localizations ?? new List<TextAsset>())
         {

@@ -1,5 +1,6 @@
 // Stand-in for the Unity player loop, clock, input, logging and application: a frame step that a caller
-// runs (Start, Update, LateUpdate, then Canvas.willRenderCanvases) and a simulated clock it advances.
+// runs (Start, FixedUpdate, Update, LateUpdate, then Canvas.willRenderCanvases) and a simulated clock it
+// advances.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,6 +19,7 @@ namespace UnityEngine
                     foreach (Component c in go.components) if (c is Behaviour b) live.Add(b);
             foreach (Behaviour b in live)
                 if (!b.started && Run(b)) { b.started = true; Behaviour.Send(b, "Start"); }
+            foreach (Behaviour b in live) if (Run(b)) Behaviour.Send(b, "FixedUpdate");
             foreach (Behaviour b in live) if (Run(b)) Behaviour.Send(b, "Update");
             foreach (Behaviour b in live) if (Run(b)) Behaviour.Send(b, "LateUpdate");
             Canvas.SendWillRenderCanvases();

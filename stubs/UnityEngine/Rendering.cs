@@ -10,7 +10,6 @@ namespace UnityEngine
         public bool enabled = true;
     }
     public partial class MeshRenderer : Renderer { }
-    public partial class SkinnedMeshRenderer : Renderer { }
     public partial class TrailRenderer : Renderer { }
     public partial class LineRenderer : Renderer { }
     public partial class ParticleSystemRenderer : Renderer { }
@@ -27,7 +26,6 @@ namespace UnityEngine
         internal float rateOverTime = 10f, rateOverDistance;
         internal bool emissionOn = true, collisionOn, lightsOn;
         public bool isPlaying { get; private set; } = true;
-        public int particleCount { get; private set; }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -37,7 +35,6 @@ namespace UnityEngine
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior)
         {
             isPlaying = false;
-            if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
             if (withChildren) foreach (ParticleSystem ps in GetComponentsInChildren<ParticleSystem>(true)) if (ps != this) ps.Stop(false, behavior);
         }
 

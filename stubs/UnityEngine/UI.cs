@@ -57,11 +57,6 @@ namespace UnityEngine.UI
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
     }
     public partial class Image : Graphic { public Sprite sprite; }
-    public partial class RawImage : Graphic { }
-    public partial class Text : Graphic { public string text = ""; }
-    public partial class Selectable : Behaviour { public bool interactable = true; }
+    public partial class Selectable : Behaviour { }
     public partial class Button : Selectable { }
-    public partial class Toggle : Selectable { public bool isOn; }
-    public partial class LayoutGroup : Behaviour { }
-    public partial class VerticalLayoutGroup : LayoutGroup { }
 }
