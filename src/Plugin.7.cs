@@ -467,13 +467,19 @@ namespace StutterFixes
             {
                 KeyValuePair<string, string>[] batch;
                 lock (vrLock)
-                {
                     while (vrPending.Count == 0) Monitor.Wait(vrLock);
-                    batch = vrPending.ToArray();
-                    vrPending.Clear();
+                // vrWriteLock is held from taking a batch to the end of its writes, so a flush at
+                // quit waits for them and a newer save of a path is never overwritten by an older one.
+                lock (vrWriteLock)
+                {
+                    lock (vrLock)
+                    {
+                        batch = vrPending.ToArray();
+                        vrPending.Clear();
+                    }
+                    // Files are written outside vrLock, so savers never wait on disk I/O.
+                    foreach (var item in batch) VrWrite(item.Key, item.Value);
                 }
-                // Files are written outside the lock, so savers never wait on disk I/O.
-                foreach (var item in batch) VrWrite(item.Key, item.Value);
                 // The one-second pause lets saves pile up, so a burst of saves becomes one write
                 // per path.
                 Thread.Sleep(1000);
@@ -492,8 +498,9 @@ namespace StutterFixes
                 if (File.Exists(path)) File.Replace(tmp, path, path + ".bak");
                 else File.Move(tmp, path);
             }
-            catch
+            catch (Exception e)
             {
+                Debug.LogWarning("Viking Revival: could not write " + path + ": " + e.Message);
             }
         }
         /// <summary>
@@ -503,12 +510,15 @@ namespace StutterFixes
         private static void VrFlushNow()
         {
             KeyValuePair<string, string>[] batch;
-            lock (vrLock)
+            lock (vrWriteLock)
             {
-                batch = vrPending.ToArray();
-                vrPending.Clear();
+                lock (vrLock)
+                {
+                    batch = vrPending.ToArray();
+                    vrPending.Clear();
+                }
+                foreach (var item in batch) VrWrite(item.Key, item.Value);
             }
-            foreach (var item in batch) VrWrite(item.Key, item.Value);
         }
         private void ApplyRevival()
         {

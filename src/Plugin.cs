@@ -300,6 +300,7 @@ namespace StutterFixes
         private static readonly Dictionary<string, string> vrPending = new Dictionary<string, string>();
         private static Thread vrWriter;
         private static readonly object vrLock = new object();
+        private static readonly object vrWriteLock = new object();
         private ConfigEntry<bool> cfgVrEnabled;
         private ConfigEntry<float> cfgVrMinor;
         private ConfigEntry<float> cfgVrMedium;

@@ -87,7 +87,7 @@ namespace Tests
             Thread.Sleep(5200);
             Engine.Step();
             string summary = World.Lines.Single(l => l.StartsWith("[LogDedup]"));
-            Assert.Contains("x3  Other|Took 104 ms", summary);
+            Assert.Contains("x3  Other|Warning|Took 104 ms", summary);
             for (int i = 0; i < 3; i++) other.LogWarning("Took 7 ms");
             Assert.Equal(2, World.Count("Took 7 ms"));
         });
