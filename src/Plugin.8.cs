@@ -201,7 +201,7 @@ namespace StutterFixes
             public void LogEvent(object sender, BepInEx.Logging.LogEventArgs e)
             {
                 // Fatal lines bypass the limiter. Other lines are keyed by source name, level and
-                // the message, each followed by "|".
+                // the message, joined by "|".
                 if (e != null && e.Data != null && (e.Level & BepInEx.Logging.LogLevel.Fatal) == 0)
                 {
                     if (!LogDedup.Allow((e.Source != null ? e.Source.SourceName : "") + "|" + e.Level + "|" + e.Data, e))
