@@ -19,11 +19,11 @@ namespace StutterFixes
         {
             Player player = Player.m_localPlayer;
             if (player == null) return;
-            bool radial = (InventoryGui.instance != null && InventoryGui.IsVisible())
+            bool menuOpen = (InventoryGui.instance != null && InventoryGui.IsVisible())
                 || (Hud.instance != null && Hud.IsPieceSelectionVisible());
             // Runs only while the inventory or piece selection is open, and at most once every 20
             // s.
-            if (!radial || Time.realtimeSinceStartup < nextChestDiag) return;
+            if (!menuOpen || Time.realtimeSinceStartup < nextChestDiag) return;
             nextChestDiag = Time.realtimeSinceStartup + 20f;
             if (mChestReport == null)
             {
@@ -105,22 +105,22 @@ namespace StutterFixes
                     }
                 }
                 // -9 means the methods were not found; -8 means a call threw.
-                int povCount3 = -9;
+                int povInBoxes = -9;
                 try
                 {
                     Type cv = AccessTools.TypeByName("PassiveTree.Conveniences");
                     MethodInfo chestsM = AccessTools.Method(cv, "Chests", new System.Type[] { typeof(Player) });
                     MethodInfo inBoxesM = AccessTools.Method(cv, "InBoxes");
                     if (chestsM != null && inBoxesM != null)
-                        povCount3 = (int)inBoxesM.Invoke(null, new object[] { lvlName, chestsM.Invoke(null, new object[] { player }) });
+                        povInBoxes = (int)inBoxesM.Invoke(null, new object[] { lvlName, chestsM.Invoke(null, new object[] { player }) });
                 }
-                catch { povCount3 = -8; }
+                catch { povInBoxes = -8; }
                 // The min and max are printed only when something was counted, so the int limits
                 // never appear.
                 wl.Append(" | ").Append(lvlName).Append(" in chests within 40 m: ").Append(allCount)
                     .Append(", counted by world level ").Append(atLevel)
                     .Append(allCount > 0 ? " (item world level " + minLvl + ".." + maxLvl + ")" : "")
-                    .Append(", PoV ").Append(povCount3);
+                    .Append(", PoV ").Append(povInBoxes);
             }
             string wlInfo = wl.ToString();
             Logger.LogInfo("[ChestDiag] PoV: " + report + " | PoV registry " + povCount + " (" + povAlive + " alive, " + povNear + " within 30 m)"

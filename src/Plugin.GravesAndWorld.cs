@@ -87,8 +87,8 @@ namespace StutterFixes
                     int move = Math.Min(max - e.m_stack, it.m_stack);
                     e.m_stack += move; it.m_stack -= move;
                 }
-            int w = inv.GetWidth(), h2 = inv.GetHeight();
-            for (int y = 0; y < h2 && it.m_stack > 0; y++)
+            int w = inv.GetWidth(), height = inv.GetHeight();
+            for (int y = 0; y < height && it.m_stack > 0; y++)
                 for (int x = 0; x < w && it.m_stack > 0; x++)
                 {
                     if (inv.GetItemAt(x, y) != null) continue;
@@ -135,19 +135,19 @@ namespace StutterFixes
             if (pl == null || pl.m_tombstone == null) return null;
             var go = Instantiate(pl.m_tombstone, pos, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
             var ts = go.GetComponent<TombStone>();
-            var nvn = go.GetComponent<ZNetView>();
+            var nv = go.GetComponent<ZNetView>();
             var cont = go.GetComponent<Container>();
             // A grave missing any part, or with an invalid view, is destroyed and null is
             // returned, so callers stop making graves.
-            if (ts == null || nvn == null || cont == null || !nvn.IsValid())
+            if (ts == null || nv == null || cont == null || !nv.IsValid())
             {
-                if (nvn != null) ZNetScene.instance.Destroy(go);
+                if (nv != null) ZNetScene.instance.Destroy(go);
                 return null;
             }
             ts.Setup(cfgPackName.Value, 0);
             // Packed graves carry this flag. PackLoot and the Awake hook touch only flagged
             // graves, so other tombstones are left as they are.
-            nvn.GetZDO().Set("sf.grave", true);
+            nv.GetZDO().Set("sf.grave", true);
             AttachGravePin(go);
             return cont.GetInventory();
         }
@@ -249,7 +249,7 @@ namespace StutterFixes
 
                 // Sorting by name puts equal items in a row, so PutInto can top up the stack the
                 // previous drop started.
-                ds.Sort((a, b2) => string.CompareOrdinal(a.m_itemData.m_shared.m_name, b2.m_itemData.m_shared.m_name));
+                ds.Sort((a, b) => string.CompareOrdinal(a.m_itemData.m_shared.m_name, b.m_itemData.m_shared.m_name));
                 Inventory gv = null; int made = 0, eIdx = 0;
                 foreach (var d in ds)
                 {

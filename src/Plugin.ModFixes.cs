@@ -31,7 +31,7 @@ namespace StutterFixes
                 if (tu == null || tc == null) return;
                 mAfNear = AccessTools.Method(tu, "GetNearbyContainers", new Type[] { typeof(Vector3), typeof(float) });
                 fAfRange = AccessTools.Field(tc, "smelterFuelRange");
-                fAfList2 = AccessTools.Field(tc, "ContainerList");
+                fAfTracked = AccessTools.Field(tc, "ContainerList");
                 if (mAfNear == null) return;
             }
             Vector3 me = Player.m_localPlayer.transform.position;
@@ -56,9 +56,9 @@ namespace StutterFixes
                 // Reach stays 0 when the range field is missing or not a ConfigEntry<float>; a
                 // null field throws here and the catch keeps the 0, so the search below covers
                 // only the shield's own spot.
-                try { ConfigEntry<float> c0 = fAfRange.GetValue(null) as ConfigEntry<float>; if (c0 != null) reach = c0.Value; }
+                try { ConfigEntry<float> rangeEntry = fAfRange.GetValue(null) as ConfigEntry<float>; if (rangeEntry != null) reach = rangeEntry.Value; }
                 catch { }
-                List<Container> tracked = fAfList2 != null ? fAfList2.GetValue(null) as List<Container> : null;
+                List<Container> tracked = fAfTracked != null ? fAfTracked.GetValue(null) as List<Container> : null;
                 // -1 means the list could not be read, as opposed to an empty list.
                 sb.Append(", AutomaticFuel tracks ").Append(tracked == null ? -1 : tracked.Count).Append(" chests");
                 List<Container> near = null;
@@ -113,7 +113,7 @@ namespace StutterFixes
                 foreach (Container c in FindObjectsByType<Container>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 {
                     if (c == null) continue;
-                    float d0 = Vector3.Distance(c.transform.position, sg.transform.position);
+                    float dist = Vector3.Distance(c.transform.position, sg.transform.position);
                     ZNetView cn = c.GetComponent<ZNetView>();
                     string saved = "";
                     if (cn != null && cn.GetZDO() != null)
@@ -121,10 +121,10 @@ namespace StutterFixes
                         float dz = Vector3.Distance(cn.GetZDO().GetPosition(), sg.transform.position);
                         // The saved position is shown only when it differs from the loaded
                         // position by more than 1 m.
-                        if (Mathf.Abs(dz - d0) > 1f) saved = " (saved at " + dz.ToString("0") + "m)";
+                        if (Mathf.Abs(dz - dist) > 1f) saved = " (saved at " + dz.ToString("0") + "m)";
                     }
-                    any.Add(new KeyValuePair<float, string>(d0,
-                        c.name.Replace("(Clone)", "") + " " + d0.ToString("0.0") + "m" + saved +
+                    any.Add(new KeyValuePair<float, string>(dist,
+                        c.name.Replace("(Clone)", "") + " " + dist.ToString("0.0") + "m" + saved +
                         (c.gameObject.activeInHierarchy ? "" : " INACTIVE") + (c.enabled ? "" : " disabled") +
                         (cn == null ? " no-netview" : (cn.GetZDO() == null ? " NO-ZDO" : "")) +
                         (c.GetComponentInParent<Piece>() == null ? " not-a-piece" : "") +
@@ -199,8 +199,8 @@ namespace StutterFixes
                 string note = "";
                 // Looked up by reflection on every call; a missing method skips only the chest
                 // check.
-                MethodInfo needLeft = AccessTools.Method(typeof(Container), "CheckAccess", new Type[] { typeof(long) });
-                if (me != null && needLeft != null && !(bool)needLeft.Invoke(c, new object[] { me.GetPlayerID() }))
+                MethodInfo checkAccess = AccessTools.Method(typeof(Container), "CheckAccess", new Type[] { typeof(long) });
+                if (me != null && checkAccess != null && !(bool)checkAccess.Invoke(c, new object[] { me.GetPlayerID() }))
                     note += " NO-CHEST-ACCESS";
                 if (!PrivateArea.CheckAccess(p, 0f, false, false))
                     note += " WARD-BLOCKS" + (PrivateArea.InsideFactionArea(p, Character.Faction.Players) ? "(player ward)" : "");

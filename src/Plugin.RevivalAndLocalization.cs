@@ -593,11 +593,11 @@ namespace StutterFixes
             // GetField without flags finds public instance fields only.
             var f = t.GetField(name);
             if (f == null || f.FieldType != typeof(double)) return false;
-            var f2 = Math.Max(.5d, v);
+            var seconds = Math.Max(.5d, v);
             // Values within 0.0001 are left alone, so repeated calls do not write the field or
             // report a change.
-            if (Math.Abs((double)f.GetValue(o) - f2) < 0.0001) return false;
-            f.SetValue(o, f2);
+            if (Math.Abs((double)f.GetValue(o) - seconds) < 0.0001) return false;
+            f.SetValue(o, seconds);
             return true;
         }
         private bool Apply()

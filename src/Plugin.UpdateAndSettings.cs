@@ -111,7 +111,7 @@ namespace StutterFixes
 
             // Apply is polled until it returns true. An exception marks it done, so the fix is
             // tried only once.
-            if (!uewDone && cfgEnabled.Value)
+            if (!uewDone && cfgUewFix.Value)
             {
                 try { uewDone = Apply(); }
                 catch (Exception e) { uewDone = true;

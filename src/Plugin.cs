@@ -23,7 +23,7 @@ namespace StutterFixes
         private static int equipDepth;
 
         private Harmony h;
-        private ConfigEntry<bool> cfgEnabled;
+        private ConfigEntry<bool> cfgUewFix;
         private ConfigEntry<bool> cfgLogFilter;
         private ConfigEntry<string> cfgPatterns;
         private ConfigEntry<bool> cfgDedup;
@@ -93,7 +93,7 @@ namespace StutterFixes
         private float nextShieldProbe;
         private static MethodInfo mAfNear;
         private static FieldInfo fAfRange;
-        private static FieldInfo fAfList2;
+        private static FieldInfo fAfTracked;
 
         private ConfigEntry<bool> cfgOwnCost;
         private ConfigEntry<bool> cfgMdi;
@@ -446,12 +446,11 @@ namespace StutterFixes
                 // Uses its own Harmony id, separate from the main "stutterfixes" instance.
                 // Priority.First puts this prefix ahead of other mods' prefixes on
                 // FejdStartup.Start. It is patched whatever InstallGfxPluginMDI is set to.
-                var hP = new Harmony("stutterfixes.mdi");
-                hP.Patch(AccessTools.Method(typeof(FejdStartup), "Start"),
+                new Harmony("stutterfixes.mdi").Patch(AccessTools.Method(typeof(FejdStartup), "Start"),
                     prefix: new HarmonyMethod(typeof(Plugin).GetMethod("FejdStartPre", BindingFlags.Static | BindingFlags.NonPublic)) { priority = Priority.First });
             }
             catch (Exception e) { Logger.LogError("GfxPluginMDI hook failed: " + e.Message); }
-            cfgEnabled = Config.Bind("General", "ReplaceUseEquipmentInWaterPatch", true,
+            cfgUewFix = Config.Bind("General", "ReplaceUseEquipmentInWaterPatch", true,
                 "Replace UseEquipmentInWater's very slow IsSwimming patch with an equivalent fast one.");
             // Every later patch in Awake goes through this instance, so it must exist before them.
             h = new Harmony("stutterfixes");
