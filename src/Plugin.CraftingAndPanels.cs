@@ -16,8 +16,8 @@ namespace StutterFixes
             if (tAsc == null)
             {
                 // This runs again on later calls until the type appears; it stops trying only once
-                // ascEnchGiveUp seconds of real time have passed.
-                if (Time.realtimeSinceStartup > ascEnchGiveUp) ascEnchDone = true;
+                // giveUpAfter seconds of real time have passed.
+                if (Time.realtimeSinceStartup > giveUpAfter) ascEnchDone = true;
                 return;
             }
             // Marked done before the method lookup, so a missing Pairs method is reported once and
@@ -44,7 +44,7 @@ namespace StutterFixes
             Type tCat = AccessTools.TypeByName("PassiveTree.UI.CraftCategories");
             if (tCat == null)
             {
-                if (Time.realtimeSinceStartup > 180f) gridUiDone = true;
+                if (Time.realtimeSinceStartup > giveUpAfter) gridUiDone = true;
                 return;
             }
             gridUiDone = true;
@@ -222,7 +222,7 @@ namespace StutterFixes
             Type tTU = AccessTools.TypeByName("AutomaticFuel.TastyUtils");
             if (tTU == null)
             {
-                if (Time.realtimeSinceStartup > 180f) afCacheDone = true;
+                if (Time.realtimeSinceStartup > giveUpAfter) afCacheDone = true;
                 return;
             }
             afCacheDone = true;

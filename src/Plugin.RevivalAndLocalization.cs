@@ -28,7 +28,7 @@ namespace StutterFixes
             {
                 // If the type never appears, searching stops after 180 s of real time. Until then
                 // it is tried again on later calls.
-                if (Time.realtimeSinceStartup > 180f) spectreDone = true;
+                if (Time.realtimeSinceStartup > giveUpAfter) spectreDone = true;
                 return;
             }
             // Set before the try, so a failed patch is not attempted again.
@@ -348,7 +348,7 @@ namespace StutterFixes
                 var jsonType = AccessTools.TypeByName("Newtonsoft.Json.JsonConvert");
                 if (pluginType == null || engineType == null || attemptType == null || playerStateType == null)
                 {
-                    vrPerfDone = Time.realtimeSinceStartup > 180f;
+                    vrPerfDone = Time.realtimeSinceStartup > giveUpAfter;
                     return;
                 }
                 vrEngineF = AccessTools.Field(pluginType, "Engine");

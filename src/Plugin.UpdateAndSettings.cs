@@ -117,7 +117,7 @@ namespace StutterFixes
                 catch (Exception e) { uewDone = true;
                     Logger.LogError("UseEquipmentInWater fix failed, nothing changed: " + e); }
                 // After 180 s the other add-on is treated as absent and polling stops.
-                if (!uewDone && Time.realtimeSinceStartup > 180f)
+                if (!uewDone && Time.realtimeSinceStartup > giveUpAfter)
                 {
                     uewDone = true;
                     Logger.LogInfo("UseEquipmentInWater is not installed - nothing to replace.");
@@ -186,7 +186,7 @@ namespace StutterFixes
             if (!creditDone)
             {
                 Type credit = AccessTools.TypeByName("PassiveTree.Credit");
-                if (credit != null || Time.realtimeSinceStartup > 180f)
+                if (credit != null || Time.realtimeSinceStartup > giveUpAfter)
                 {
                     creditDone = true;
                     MethodInfo listen = credit == null ? null : AccessTools.Method(credit, "Listen");
@@ -231,7 +231,7 @@ namespace StutterFixes
             }
             if (chest == null)
             {
-                if (Time.realtimeSinceStartup > 180f)
+                if (Time.realtimeSinceStartup > giveUpAfter)
                 {
                     tmapDone = true;
                     Logger.LogInfo("Path of Valheiman buried chests not found - nothing to fix.");

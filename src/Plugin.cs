@@ -349,7 +349,7 @@ namespace StutterFixes
         private bool gridUiDone;
         private static Transform gridCache;
         private static float gridNextLook;
-        private float ascEnchGiveUp = 180f;
+        private float giveUpAfter = 180f;
 
         /// <summary>
         /// Wraps every BepInEx log listener so repeated lines are cut for all output, not just this
