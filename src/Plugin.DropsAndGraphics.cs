@@ -122,10 +122,9 @@ namespace StutterFixes
                     .Append(allCount > 0 ? " (item world level " + minLvl + ".." + maxLvl + ")" : "")
                     .Append(", PoV ").Append(povInBoxes);
             }
-            string wlInfo = wl.ToString();
             Logger.LogInfo("[ChestDiag] PoV: " + report + " | PoV registry " + povCount + " (" + povAlive + " alive, " + povNear + " within 30 m)"
                 + " | chests in scene within 30 m: " + inScene + " (" + inSceneUsed + " not empty)"
-                + " | wood in bag " + inPack + wlInfo);
+                + " | wood in bag " + inPack + wl);
         }
 
         // Own-cost measurement, only with OwnCost on: times each piece of work and logs a
@@ -550,8 +549,7 @@ namespace StutterFixes
             Camera cam = GameCamera.instance != null ? GameCamera.instance.GetComponent<Camera>() : null;
             if (cam == null) return;
             // All three off: touch nothing.
-            bool want = cfgCullItems.Value > 0f || cfgCullSmall.Value > 0f || cfgCullDecor.Value > 0f;
-            if (!want) return;
+            if (!(cfgCullItems.Value > 0f || cfgCullSmall.Value > 0f || cfgCullDecor.Value > 0f)) return;
             float[] arr = cam.layerCullDistances;
             // One distance per layer, 32 in all; any other length leaves the camera alone.
             if (arr == null || arr.Length != 32) return;

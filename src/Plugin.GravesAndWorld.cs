@@ -20,11 +20,11 @@ namespace StutterFixes
             for (int i = 0; i < parent.childCount; i++)
             {
                 var child = parent.GetChild(i) as RectTransform;
-                if (child == null || child == (RectTransform)InventoryGui.instance.m_player) continue;
+                if (child == null || child == InventoryGui.instance.m_player) continue;
                 if (!child.gameObject.activeInHierarchy) continue;
                 var n = child.name.ToLowerInvariant();
                 if (n.Contains("drag") || n.Contains("tooltip") || n.Contains("anchor")) continue;
-                if (child == (RectTransform)InventoryGui.instance.m_container) continue;
+                if (child == InventoryGui.instance.m_container) continue;
                 if (child.GetComponentInChildren<InventoryGrid>(true) != null) continue;
                 var r = LocalRect(child, space);
                 if (r.width < 8f || r.height < 8f) continue;
@@ -38,7 +38,7 @@ namespace StutterFixes
                 foreach (var sel in child.GetComponentsInChildren<Selectable>(false))
                 {
                     var part = sel.transform as RectTransform;
-                    if (part == null || part == (RectTransform)child) continue;
+                    if (part == null || part == child) continue;
                     var pr = LocalRect(part, space);
                     float ox = Mathf.Max(0f, Mathf.Min(thisR.xMax, pr.xMax) - Mathf.Max(thisR.xMin, pr.xMin));
                     float oy = Mathf.Max(0f, Mathf.Min(thisR.yMax, pr.yMax) - Mathf.Max(thisR.yMin, pr.yMin));

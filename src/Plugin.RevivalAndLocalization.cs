@@ -579,7 +579,7 @@ namespace StutterFixes
                 if (__args != null && __args.Length == 1 && Convert.ToInt32(__args[0]) == 3)
                 {
                     // The revive time never goes below 0.5 s.
-                    __result = Math.Max(0.5, (double)cfgVrNoPotion.Value);
+                    __result = Math.Max(0.5, cfgVrNoPotion.Value);
                     return false;
                 }
             }
