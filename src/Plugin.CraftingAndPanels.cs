@@ -497,7 +497,7 @@ namespace StutterFixes
             {
                 for (int i = 0; i < row.items.Count; i++)
                 {
-                    float dy = floor - (row.rects[i].yMax - 0f * (row.top - row.rects[i].yMax));
+                    float dy = floor - row.rects[i].yMax;
                     // Shifts under half a unit are skipped, so panels already in place are not
                     // nudged every frame.
                     if (Mathf.Abs(dy) > 0.5f) row.items[i].position += space.TransformVector(new Vector3(0f, dy, 0f));

@@ -15,7 +15,7 @@ namespace StutterFixes
 {
     public partial class Plugin : BaseUnityPlugin
     {
-        private void Collect(Transform parent, Transform space, Rect F)
+        private void Collect(Transform parent, Transform space, Rect panel)
         {
             for (int i = 0; i < parent.childCount; i++)
             {
@@ -29,19 +29,18 @@ namespace StutterFixes
                 var r = LocalRect(child, space);
                 if (r.width < 8f || r.height < 8f) continue;
                 // Children over 40% of the panel's width or height are skipped.
-                if (r.width > 0.4f * F.width || r.height > 0.4f * F.height) continue;
+                if (r.width > 0.4f * panel.width || r.height > 0.4f * panel.height) continue;
                 // Keeps only children whose left edge lies between half their own width left of
                 // the panel's right edge and half the panel's width past it.
-                if (r.xMin < F.xMax - 0.5f * r.width || r.xMin > F.xMax + 0.5f * F.width) continue; // only beside the panel
-                if (r.yMax > F.yMax + 0.6f * F.height || r.yMin < F.yMin - 0.6f * F.height) continue;
-                var thisR = LocalRect(child, space);
+                if (r.xMin < panel.xMax - 0.5f * r.width || r.xMin > panel.xMax + 0.5f * panel.width) continue; // only beside the panel
+                if (r.yMax > panel.yMax + 0.6f * panel.height || r.yMin < panel.yMin - 0.6f * panel.height) continue;
                 foreach (var sel in child.GetComponentsInChildren<Selectable>(false))
                 {
                     var part = sel.transform as RectTransform;
                     if (part == null || part == child) continue;
                     var pr = LocalRect(part, space);
-                    float ox = Mathf.Max(0f, Mathf.Min(thisR.xMax, pr.xMax) - Mathf.Max(thisR.xMin, pr.xMin));
-                    float oy = Mathf.Max(0f, Mathf.Min(thisR.yMax, pr.yMax) - Mathf.Max(thisR.yMin, pr.yMin));
+                    float ox = Mathf.Max(0f, Mathf.Min(r.xMax, pr.xMax) - Mathf.Max(r.xMin, pr.xMin));
+                    float oy = Mathf.Max(0f, Mathf.Min(r.yMax, pr.yMax) - Mathf.Max(r.yMin, pr.yMin));
                     // A selectable whose area lies more than half outside the child is added on
                     // its own. A 10x10 part overlapping 4x10 (40 < 50) counts.
                     if (ox * oy < 0.5f * pr.width * pr.height)
@@ -157,7 +156,7 @@ namespace StutterFixes
             var pl = Player.m_localPlayer;
             var drops = fDrops != null ? fDrops.GetValue(null) as List<ItemDrop> : null;
             if (pl == null || drops == null || ZNetScene.instance == null) return;
-            Vector3 P = pl.transform.position;
+            Vector3 me = pl.transform.position;
             // Cells are never under 20 m. The radius is squared to compare with sqrMagnitude.
             float rad2 = cfgPackRadius.Value * cfgPackRadius.Value, cell = Mathf.Max(20f, cfgPackCell.Value);
             var byCell = new Dictionary<long, List<ItemDrop>>();
@@ -171,7 +170,7 @@ namespace StutterFixes
                 // Only drops this client owns are packed, since they get destroyed or rewritten.
                 if (nv == null || !nv.IsValid() || !nv.IsOwner()) continue;
                 Vector3 fp = d.transform.position;
-                if ((fp - P).sqrMagnitude > rad2) continue;
+                if ((fp - me).sqrMagnitude > rad2) continue;
                 // Drops lying on build pieces are counted and left alone.
                 if (OnPiece(d)) { onPieces++; continue; }
                 // Cell key packs the x cell index into the high 32 bits and the z index into the
@@ -194,7 +193,7 @@ namespace StutterFixes
                 // Graves someone has open are left alone.
                 if (cont.IsInUse()) continue;
                 Vector3 gp = go.transform.position;
-                if ((gp - P).sqrMagnitude > rad2) continue;
+                if ((gp - me).sqrMagnitude > rad2) continue;
                 // Claims nearby graves so this client may change and destroy them.
                 if (!nv.IsOwner()) nv.ClaimOwnership();
                 // Same key as the drops, so a grave and the loot in its cell meet under one
