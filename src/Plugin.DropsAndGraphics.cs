@@ -379,15 +379,15 @@ namespace StutterFixes
         private static void GrowCrate(Container c, int extra)
         {
             Inventory inv = c.GetInventory();
-            int w = (int)fIW.GetValue(inv), h = (int)fIH.GetValue(inv);
+            int w = (int)fInventoryWidth.GetValue(inv), h = (int)fInventoryHeight.GetValue(inv);
             // Example: width 8, 10 items plus 14 incoming is ceil(24 / 8) = 3 rows. Max(1, w)
             // guards against a zero width.
             int need = Mathf.Min(8, Mathf.CeilToInt((inv.NrOfItems() + extra) / (float)Mathf.Max(1, w)));
             // The height is never reduced.
             if (need <= h) return;
-            fIH.SetValue(inv, need);
+            fInventoryHeight.SetValue(inv, need);
             // The inventory height and the container's own height are both set, so the two agree.
-            fCH.SetValue(c, need);
+            fContainerHeight.SetValue(c, need);
             ZDO zdo = c.GetComponent<ZNetView>().GetZDO();
             if (zdo != null) zdo.Set("pt.salvage.h", need); // restored on load, otherwise the items fall out again
         }

@@ -258,9 +258,9 @@ namespace StutterFixes
             ownSw = new Stopwatch();
             onPieceCache = new Dictionary<int, KeyValuePair<Vector3, bool>>();
             onPieceMask = -1;
-            fCH = AccessTools.Field(typeof(Container), "m_height");
-            fIH = AccessTools.Field(typeof(Inventory), "m_height");
-            fIW = AccessTools.Field(typeof(Inventory), "m_width");
+            fContainerHeight = AccessTools.Field(typeof(Container), "m_height");
+            fInventoryHeight = AccessTools.Field(typeof(Inventory), "m_height");
+            fInventoryWidth = AccessTools.Field(typeof(Inventory), "m_width");
             afCache = new Dictionary<long, KeyValuePair<float, List<Container>>>();
             wc = new Vector3[4];
             gtmp = new List<Graphic>();

@@ -156,9 +156,9 @@ namespace StutterFixes
         private static int onPieceMask;
         private static string[] neverPats = new string[0];
         private static string neverRaw = "";
-        private static FieldInfo fCH;
-        private static FieldInfo fIH;
-        private static FieldInfo fIW;
+        private static FieldInfo fContainerHeight;
+        private static FieldInfo fInventoryHeight;
+        private static FieldInfo fInventoryWidth;
         private static MethodInfo mWkRemove;
 
         private ConfigEntry<string> cfgLodNames;
